@@ -37,8 +37,8 @@ void Day(int levelId, int seed, Action onTheMoon = null, int playersDead = 0)
 Day(Moon, 1001, () =>
 {
     var scrap = Object.FindObjectsOfType<PhysicsProp>().Where(g => g.itemProperties.isScrap).ToList();
-    scrap[0].isInShipRoom = true;
-    var falling = scrap[1];
+    foreach (var carried in scrap.Take(scrap.Count / 2)) carried.isInShipRoom = true;
+    var falling = scrap.Last();
     falling.targetFloorPosition = falling.transform.position;
     falling.transform.position += Vector3.up * 2f;
     falling.reachedFloorTarget = falling.hasHitGround = false;
@@ -55,7 +55,7 @@ Day(Moon, 1001, () =>
     lung.transform.position = new Vector3(4f, -200f, 2f);
     RoundManager.Instance.SwitchPower(false);
     RoundManager.Instance.powerOffPermanently = true;
-    Say($"The crew left {scrap.Count - 1} scrap, a flashlight at 40%, a striped mug, Client's body, a locked door, an open big door, a spent mine and the pulled apparatus.");
+    Say($"The crew left {scrap.Count - scrap.Count / 2} scrap (one still falling), a flashlight at 40%, a striped mug, Client's body, a locked door, an open big door, a spent mine and the pulled apparatus.");
 }, playersDead: 1);
 
 // Day 2: the same moon; the crew carries the remains back to the ship.

@@ -127,6 +127,7 @@ namespace StandIn
             // The ragdoll: a hierarchy of named bones, each with a Rigidbody part.
             var ragdoll = Prefab("PlayerRagdoll", typeof(DeadBodyInfo));
             var spine = Child(ragdoll, "spine", new Vector3(0f, 0.3f, 0f), typeof(Rigidbody), typeof(BoxCollider));
+            spine.GetComponent<BoxCollider>().isTrigger = true;
             var bones = new[] { spine, Child(spine, "head", new Vector3(0f, 0.3f, 0.6f), typeof(Rigidbody)),
                 Child(spine, "arm.L", new Vector3(-0.4f, 0f, 0.3f), typeof(Rigidbody)), Child(spine, "arm.R", new Vector3(0.4f, 0f, 0.3f), typeof(Rigidbody)),
                 Child(spine, "leg.L", new Vector3(-0.2f, -0.1f, -0.6f), typeof(Rigidbody)), Child(spine, "leg.R", new Vector3(0.2f, -0.1f, -0.6f), typeof(Rigidbody)) };
