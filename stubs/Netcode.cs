@@ -75,7 +75,6 @@ namespace Unity.Netcode
     public class NetworkBehaviour : MonoBehaviour
     {
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
-        public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
     }
 
     public class CustomMessagingManager
