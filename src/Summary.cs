@@ -1,10 +1,8 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using Unity.Collections;
 using Unity.Netcode;
-using UnityEngine;
 
 namespace PersistentMoons;
 

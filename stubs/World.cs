@@ -23,9 +23,7 @@ namespace StandIn
         // A game object kept out of the scene, as a prefab is; a network prefab when it has a NetworkObject.
         private static GameObject Prefab(string name, params Type[] parts)
         {
-            var go = new GameObject(name);
-            go.transform.SetParent(_prefabs.transform, false);
-            foreach (var t in parts) go.AddComponent(t);
+            var go = Child(_prefabs, name, Vector3.zero, parts);
             if (go.GetComponent<NetworkObject>() is NetworkObject n)
             {
                 n.GlobalObjectIdHash = ++_hash;
