@@ -250,8 +250,8 @@ internal static class Facility
     private static void LockedDoorsPost()
     {
         Layout.Plan p = Layout.Current;
-        // There is no host check here: door locks are set wherever the plan is a replay.
-        if (!Plugin.Active || p == null || !p.Replay || string.IsNullOrEmpty(p.Doors)) return;
+        // There is no host check here: door locks are set wherever the plan is today's replay.
+        if (!Plugin.Active || p == null || !p.Replay || string.IsNullOrEmpty(p.Doors) || p.Day != StartOfRound.Instance?.randomMapSeed) return;
         try
         {
             List<DoorLock> doors = Doors();

@@ -13,6 +13,8 @@ public class ClientTests : World
     private void StartClient()
     {
         _hostLog = Log.ToString();
+        // The client is another process: it holds no plan of the host's.
+        Layout.Current = null;
         Game.Boot(1);
         StartOfRound.Instance.Start();
         Engine.Run(2f);
@@ -33,9 +35,17 @@ public class ClientTests : World
     [Fact]
     public void ClientWithNoPlanWarnsAndGeneratesAsUsual()
     {
+        string rolled = null;
+        Day(0, 77, () =>
+        {
+            rolled = Facility.EncodeDoors(Facility.Doors());
+            Facility.Doors().First(d => !d.isLocked).LockDoor();
+        });
+        Game.Land(0, 2);
         StartClient();
         Game.Land(0, 77);
         Assert.Equal("Level2Flow", Gen.DungeonFlow.name);
+        Assert.Equal(rolled, Facility.EncodeDoors(Facility.Doors()));
         Assert.Contains("No layout from the host for today", ClientLog);
     }
 

@@ -56,7 +56,7 @@ public class FacilityTests : World
             (n + at + ";" + at.Replace(",", "1,"), "has no door of its own within 2 m"),
         })
         {
-            Layout.Current = new Layout.Plan { Replay = true, Doors = doors };
+            Layout.Current = new Layout.Plan { Day = 1, Replay = true, Doors = doors };
             RoundManager.Instance.SetLockedDoors();
             Assert.Equal(rolled, Locks());
             Assert.Contains(warning, Log.ToString().Split('\n').Last(l => l.Length > 0));
