@@ -130,7 +130,9 @@ internal static class Net
     }
 
     private static readonly List<(ItemState s, float t)> _pendingItems = new();
-    private static bool _pumping;
+    // The StartOfRound that runs Pump. Leaving the game destroys it and stops Pump midway, so a
+    // later StartOfRound starts another.
+    private static StartOfRound _pumpHost;
 
     private static void OnItems(ulong sender, FastBufferReader r)
     {
@@ -155,7 +157,7 @@ internal static class Net
         }
         Plugin.Debug($"Host restored {n} item(s) here.");
         // Only one Pump runs at a time. States that arrive while it runs join the same list.
-        if (!_pumping && StartOfRound.Instance != null)
+        if (_pumpHost != StartOfRound.Instance && StartOfRound.Instance != null)
             StartOfRound.Instance.StartCoroutine(Pump());
     }
 
@@ -163,7 +165,7 @@ internal static class Net
     // seconds for them.
     private static IEnumerator Pump()
     {
-        _pumping = true;
+        _pumpHost = StartOfRound.Instance;
         while (_pendingItems.Count > 0)
         {
             var sm = NetworkManager.Singleton?.SpawnManager;
@@ -182,7 +184,7 @@ internal static class Net
             // Checks again every half second until the list is empty.
             yield return new WaitForSecondsRealtime(0.5f);
         }
-        _pumping = false;
+        _pumpHost = null;
     }
 
 }

@@ -514,7 +514,7 @@ internal static class Remains
     }
 
     private static readonly List<(ulong, RemainsRecord, float)> _pending = new(); // id, record, give-up time
-    private static bool _pumping;
+    private static StartOfRound _pumpHost; // runs Pump; a new one after leaving the game starts another
 
     private static void OnRemains(ulong sender, FastBufferReader rd)
     {
@@ -526,14 +526,14 @@ internal static class Remains
         catch { return; }
         if (r == null) return;
         _pending.Add((id, r, Time.realtimeSinceStartup + 20f));
-        // _pumping keeps to one pump at a time. Without a StartOfRound the entry waits until a
+        // _pumpHost keeps to one pump at a time. Without a StartOfRound the entry waits until a
         // later message starts the pump.
-        if (!_pumping && StartOfRound.Instance != null) StartOfRound.Instance.StartCoroutine(Pump());
+        if (_pumpHost != StartOfRound.Instance && StartOfRound.Instance != null) StartOfRound.Instance.StartCoroutine(Pump());
     }
 
     private static IEnumerator Pump()
     {
-        _pumping = true;
+        _pumpHost = StartOfRound.Instance;
         while (_pending.Count > 0)
         {
             var sm = NetworkManager.Singleton?.SpawnManager;
@@ -553,7 +553,7 @@ internal static class Remains
             }
             yield return new WaitForSecondsRealtime(0.5f);
         }
-        _pumping = false;
+        _pumpHost = null;
     }
 
     private static void OnPaid(ulong sender, FastBufferReader rd)

@@ -64,6 +64,7 @@ public class ClientTests : World
         var restored = All<GrabbableObject>().Where(g => g.transform.position.y == -199.95f).ToList();
         var gone = restored.First(g => g.scrapValue == 7);
         gone.NetworkObject.Despawn(true);
+        var save = GameNetworkManager.Instance.currentSaveFileName;
         StartClient();
 
         var items = All<GrabbableObject>().Where(g => g.transform.position.y == -199.95f).ToList();
@@ -75,6 +76,15 @@ public class ClientTests : World
 
         var waiting = (IList)AccessTools.Field(typeof(Net), "_pendingItems").GetValue(null);
         Assert.Equal(1, waiting.Count);
+
+        // The client leaves while that state waits; in the next session its states are set again.
+        Game.Boot();
+        GameNetworkManager.Instance.currentSaveFileName = save;
+        GameNetworkManager.Instance.Start();
+        StartOfRound.Instance.Start();
+        Game.Land(0, 2);
+        StartClient();
+        Assert.Equal(35, All<GrabbableObject>().Single(g => g.transform.position.y == -199.95f && g.itemProperties.itemName == "Mug").scrapValue);
         Engine.Run(20f);
         Assert.Equal(0, waiting.Count);
     }
