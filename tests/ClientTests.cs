@@ -78,10 +78,7 @@ public class ClientTests : World
         Assert.Equal(1, waiting.Count);
 
         // The client leaves while that state waits; in the next session its states are set again.
-        Game.Boot();
-        GameNetworkManager.Instance.currentSaveFileName = save;
-        GameNetworkManager.Instance.Start();
-        StartOfRound.Instance.Start();
+        OpenSave(save);
         Game.Land(0, 2);
         StartClient();
         Assert.Equal(35, All<GrabbableObject>().Single(g => g.transform.position.y == -199.95f && g.itemProperties.itemName == "Mug").scrapValue);

@@ -33,8 +33,14 @@ public abstract class World
         Console.SetOut(Log);
         Plugin.Enabled.Value = true;
         Plugin.FlowBlocklist.Value = "";
+        OpenSave("Save" + Guid.NewGuid().ToString("N"));
+    }
+
+    // The game boots as the host and opens the save.
+    protected static void OpenSave(string save)
+    {
         Game.Boot();
-        GameNetworkManager.Instance.currentSaveFileName = "Save" + Guid.NewGuid().ToString("N");
+        GameNetworkManager.Instance.currentSaveFileName = save;
         GameNetworkManager.Instance.Start();
         StartOfRound.Instance.Start();
     }
