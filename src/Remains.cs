@@ -29,9 +29,9 @@ internal static class Remains
     private static readonly List<RemainsRecord> _paying = new();
     private static readonly List<RemainsRecord> _bodies = new(); // bodies that were left behind, not yet stored
     private static int _creditsBefore = -1;
-    private static float _pct = 0.2f; // the share of credits charged per casualty
+    private static float _penaltyShare = 0.2f; // the share of credits charged per casualty
 
-    private static float _div = 2.5f;
+    private static float _insuredDivisor = 2.5f;
 
     // ---------------------------------------------------------------- the item
 
@@ -333,22 +333,23 @@ internal static class Remains
         var before = _creditsBefore;
         var value = before;
         var floor = Mathf.Min(before, 60);
-        // _pct / _div is 0.08, so perBody is 8% of the credits before the penalty.
+        // _penaltyShare / _insuredDivisor is 0.08, so perBody is 8% of the credits before the
+        // penalty.
         var chargedBodies = playersDead - Mathf.Max(bodiesInsured, 0);
         // one insured body's charge
-        var perBody = (int)(before * (_pct / _div));
+        var perBody = (int)(before * (_penaltyShare / _insuredDivisor));
         for (var i = 0; i < chargedBodies; i++)
         {
-            var before1 = value;
+            var previous = value;
             // Each charged body lowers the credits by a fifth of the credits before the penalty,
             // never below the floor, and its refund is that drop minus perBody. With 1000 before
             // and two charged bodies, perBody is 80, each drop is 200 and each refund is 120. With
             // 100 before, the floor is 60, so the first two drops are 20 (refunds 12) and a third
             // body drops nothing and gets 0.
-            value = Mathf.Clamp(value - (int)(before * _pct), floor, 10000000);
+            value = Mathf.Clamp(value - (int)(before * _penaltyShare), floor, 10000000);
             // Refunds go to today's new bodies in list order. Entries past chargedBodies are not
             // set here, and none are set when chargedBodies is zero or less.
-            if (i < _newToday.Count) _newToday[i].refund = Mathf.Max(0, before1 - value - perBody);
+            if (i < _newToday.Count) _newToday[i].refund = Mathf.Max(0, previous - value - perBody);
         }
         Plugin.Log.LogInfo("Remains refunds: " + string.Join(", ", _newToday.Select(r => $"{r.player} ${r.refund}")));
         _newToday.Clear();
