@@ -104,7 +104,7 @@ internal static class Facility
         public string doors, bigDoors;
         public int doorCount, lockedCount, bigCount;
         public List<Spot> spent;
-        public bool power;
+        public bool powerOff;
     }
 
     private static readonly FieldInfo BigDoorOpen = AccessTools.Field(typeof(TerminalAccessibleObject), "isDoorOpen");
@@ -132,7 +132,7 @@ internal static class Facility
                 bigCount = big.Count,
                 spent = Object.FindObjectsOfType<Landmine>().Where(m => m.hasExploded)
                               .Select(m => new Spot(m.transform.position)).ToList(),
-                power = RoundManager.Instance != null && RoundManager.Instance.powerOffPermanently
+                powerOff = RoundManager.Instance != null && RoundManager.Instance.powerOffPermanently
             };
         }
         catch (System.Exception e) { Plugin.Log.LogError("Could not read the facility state: " + e); }
@@ -167,7 +167,7 @@ internal static class Facility
             m.spentMines = (m.spentMines ?? new List<Spot>()).Concat(s.spent).ToList();
             // Once pulled, the apparatus stays pulled. The power flag at despawn counts as well as
             // the one read at take-off.
-            m.apparatusPulled |= s.power || __instance.powerOffPermanently;
+            m.apparatusPulled |= s.powerOff || __instance.powerOffPermanently;
             Plugin.Log.LogInfo($"{m.levelName}: doors {m.doors}, {s.lockedCount}/{s.doorCount} locked, {m.bigDoors.Count(c => c == 'O')}/{s.bigCount} big doors open, {m.spentMines.Count} mine(s) spent{(m.apparatusPulled ? ", apparatus pulled" : "")}.");
         }
         catch (System.Exception e) { Plugin.Log.LogError("Could not save the facility state: " + e); }
