@@ -12,7 +12,7 @@ namespace PersistentMoons;
 [BepInDependency("imabatby.lethallevelloader", BepInDependency.DependencyFlags.SoftDependency)]
 public class Plugin : BaseUnityPlugin
 {
-    internal static new BepInEx.Logging.ManualLogSource Log;
+    internal static BepInEx.Logging.ManualLogSource Log;
     internal static bool Disabled;
     internal static string DisabledReason;
 
