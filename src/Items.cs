@@ -117,8 +117,7 @@ namespace PersistentMoons
         /// generated again, with where they are and what they are worth.</summary>
         private static List<ItemRecord> Collect(RoundManager rm)
         {
-            var sor = StartOfRound.Instance;
-            var all = sor.allItemsList.itemsList;
+            var all = StartOfRound.Instance.allItemsList.itemsList;
             var synced = new HashSet<GameObject>(rm.spawnedSyncedObjects.Where(o => o != null));
             var found = new List<ItemRecord>();
             foreach (var g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())

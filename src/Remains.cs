@@ -277,13 +277,12 @@ internal static class Remains
         // Bones are stored in a frame at the anchor turned back by the body's yaw. Apply undoes
         // this with the prop's transform, which is spawned at the anchor with that yaw.
         var inv = Quaternion.Inverse(Quaternion.Euler(0f, yaw, 0f));
-        var ragdollName = dbi.gameObject.name.Replace("(Clone)", "").Trim();
         var rec = new RemainsRecord
         {
             player = dbi.playerScript.playerUsername,
             playerId = dbi.playerObjectId,
             suit = dbi.playerScript.currentSuitID,
-            ragdoll = ragdollName,
+            ragdoll = dbi.gameObject.name.Replace("(Clone)", "").Trim(),
             x = anchor.x, y = anchor.y, z = anchor.z,
             ry = yaw
         };
